@@ -1,4 +1,5 @@
 using Kernel.API;
+using Kernel.Core.Security;
 using Kernel.Helpers;
 using Kernel.WebApp;
 using Kernel.WebAPI;
@@ -71,6 +72,7 @@ namespace Kernel.Core
             // is given the startup object as its policy.
             services.AddTransient<IHttpClientErrorPolicy>(x => x.GetRequiredService<PluginsManagerWebApp>());
             services.AddHttpClient<HttpClientServices>(defaultWebApiUrl, (IHttpClientErrorPolicy)startup);
+            services.AddSingleton<TokensManager>();
 
             return services.AddCommonKernelServices<TStartup, IKernelWebApp, PluginsManagerWebApp>(startup);
         }

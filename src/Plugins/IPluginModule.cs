@@ -55,7 +55,7 @@ namespace Kernel.Plugins
         /// Referencia al objeto Kernel.API.Services definido del pattern Facade
         /// para acceder a las funcionalidades del Kernel.Plugin.Core
         /// </summary>
-        Services KernelAPI { get; }
+        Kernel.API.Services KernelAPI { get; }
         /// <summary>
         /// Lista de eventos de tipo action (hook)
         /// </summary>

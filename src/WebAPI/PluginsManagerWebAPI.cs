@@ -1,6 +1,5 @@
 using Kernel.API;
 using Kernel.Core;
-using Kernel.Core.Plugins;
 using Kernel.Plugins.Events;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

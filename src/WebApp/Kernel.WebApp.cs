@@ -1,6 +1,5 @@
 using Kernel.API;
 using Kernel.Core;
-using Kernel.Core.Plugins;
 using Kernel.Core.Security;
 using Kernel.Helpers;
 using Kernel.Plugins.Events;

@@ -1,4 +1,3 @@
-using Kernel.Constant;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Concurrent;

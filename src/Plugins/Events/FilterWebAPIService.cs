@@ -9,14 +9,14 @@ namespace Kernel.Plugins.Events
     /// </summary>
     public class FilterWebAPIService<T> : Filter<T>
     {
-        private readonly Services _kernelAPI;
+        private readonly Kernel.API.Services _kernelAPI;
 
         public string Module { get; }
         public string Service { get; }
 
-        public FilterWebAPIService(Services kernelAPI, [DisallowNull] string module, [DisallowNull] string service,
+        public FilterWebAPIService(Kernel.API.Services kernelAPI, [DisallowNull] string module, [DisallowNull] string service,
             [DisallowNull] string pluginModuleName, [DisallowNull] string eventName,
-            int priority = 10, bool serialize = true) : base(pluginModuleName, eventName, null, priority, serialize)
+            int priority = 10, bool serializeResult = true) : base(pluginModuleName, eventName, null, priority, serializeResult)
         {
             _kernelAPI = kernelAPI;
 
@@ -28,7 +28,7 @@ namespace Kernel.Plugins.Events
             FilterCallback = new FilterCallback<T>(InvokeFilter);
         }
 
-        public FilterWebAPIService(Services kernelAPI, [DisallowNull] string module, [DisallowNull] string service,
+        public FilterWebAPIService(Kernel.API.Services kernelAPI, [DisallowNull] string module, [DisallowNull] string service,
             [DisallowNull] IEvent pluginEvent, int priority = 10,
             bool serializeResult = true) : base(pluginEvent.PluginModuleName, pluginEvent.EventName, null, priority, serializeResult)
         {
