@@ -41,11 +41,13 @@ namespace Kernel.Tests
         public T Get<T>() => Host.Services.GetRequiredService<T>();
 
         /// <summary>
-        /// Copia a Folder la salida de compilación del proyecto de un plugin y devuelve la ruta de su manifiesto
+        /// Copia a folder la salida de compilación del proyecto de un plugin, con el manifiesto del proyecto, y
+        /// devuelve la ruta del manifiesto
         /// </summary>
         public static string CopyPlugin(string folder, string project, string pluginName)
         {
-            var output = AppContext.BaseDirectory.Replace(Path.Combine("tests", "Kernel.Tests"), project);
+            var tests = Path.Combine("tests", "Kernel.Tests");
+            var output = AppContext.BaseDirectory.Replace(tests, project);
             var target = Path.Combine(folder, Path.GetFileName(project));
             foreach (var file in Directory.GetFiles(output, "*", SearchOption.AllDirectories))
             {
@@ -53,7 +55,10 @@ namespace Kernel.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy, true);
             }
-            return Path.Combine(target, "Properties", pluginName + ".Manifest.json");
+
+            var manifest = Path.Combine("Properties", pluginName + ".Manifest.json");
+            File.Copy(Path.Combine(AppContext.BaseDirectory[..AppContext.BaseDirectory.IndexOf(tests)], project, manifest), Path.Combine(target, manifest), true);
+            return Path.Combine(target, manifest);
         }
 
         public string CopyExamplePlugin() => CopyPlugin(Folder, Path.Combine("examples", "ExamplePlugin"), ExampleModule);
