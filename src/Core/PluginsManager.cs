@@ -237,10 +237,11 @@ namespace Kernel.Core
                 return;
 
             var configurations = JsonSerializer.Deserialize<List<Configuration>>(File.ReadAllText(_configurationFile));
+            lock (_configurations)
+                _configurations.UnionWith(configurations);
+
             foreach (var configuration in configurations.OrderBy(x => x.IsExtension))
             {
-                lock (_configurations)
-                    _configurations.Add(configuration);
                 try
                 {
                     // Activate también marca el plugin como instalado

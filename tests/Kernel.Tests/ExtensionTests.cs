@@ -70,12 +70,14 @@ namespace Kernel.Tests
                 folder = host.Folder;
                 moduleManifest = host.CopyExamplePlugin();
                 InstallBoth(host, moduleManifest);
+                host.PluginServices().Deactivate(KernelHost.ExampleModule);
             }
             Assert.Equal(new[] { KernelHost.ExampleExtension }, JsonSerializer.Deserialize<Manifest>(File.ReadAllText(moduleManifest)).Dependencies);
             Assert.Equal(new[] { KernelHost.ExampleExtension }, SavedDependencies(folder));
 
             using (var host = new KernelHost(folder))
             {
+                Assert.Equal(2, JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "plugins.json"))).RootElement.GetArrayLength());
                 Assert.Equal(ExtensionSaludo, host.Saludo());
                 host.PluginServices().Uninstall(KernelHost.ExampleExtension);
                 Assert.Empty(JsonSerializer.Deserialize<Manifest>(File.ReadAllText(moduleManifest)).Dependencies);
