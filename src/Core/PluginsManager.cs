@@ -298,7 +298,7 @@ namespace Kernel.Core
         }
 
         /// <summary>
-        /// Copia el estado del plugin en su configuración guardada (o en newConfiguration si aún no tiene) y guarda la lista
+        /// Copia el estado del plugin en su configuración guardada (newConfiguration al instalarlo) y guarda la lista
         /// </summary>
         private void SaveConfiguration(IPluginModule plugin, Configuration newConfiguration = null)
         {
@@ -306,7 +306,7 @@ namespace Kernel.Core
             {
                 var configuration = _configurations.FirstOrDefault(x => x.PluginName == plugin.PluginName);
                 if (configuration == null)
-                    _configurations.Add(configuration = newConfiguration ?? new Configuration());
+                    _configurations.Add(configuration = newConfiguration);
 
                 configuration.CopyValues(plugin);
                 WriteConfigurations();
@@ -364,7 +364,6 @@ namespace Kernel.Core
                 _disposed = true;
                 ReleaseResources();
             }
-            GC.SuppressFinalize(this);
         }
 
         #endregion
