@@ -7,6 +7,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Kernel.Plugins
 {
@@ -153,7 +154,7 @@ namespace Kernel.Plugins
 
             this.GlobalConfiguration = KernelAPI?.Configuration;
             this.ApplicationServices = KernelAPI?.ApplicationServices; //Proporciona acceso a los servicios definidos por el núcleo.
-            this.Logger = ApplicationServices?.GetRequiredService<ILogger<T>>();
+            this.Logger = ApplicationServices?.GetRequiredService<ILogger<T>>() ?? NullLogger<T>.Instance;
 
             //Obtiene la configuración particular del plugin
             string AppSettingsFile = Path.Combine(Path.GetDirectoryName(this.PluginPath), "AppSettings.json");
@@ -241,7 +242,8 @@ namespace Kernel.Plugins
                     EventAttributes = attributes.ToList(),
                     WebServices = webServices.ToList(),
                     Menus = menus?.ToList(),
-                    Attributes = new List<Attribute>()
+                    Attributes = new List<Attribute>(),
+                    Dependencies = this.Manifest?.Dependencies ?? new List<string>()
                 };
 
                 // An extension records the module it extends, so the host can associate it with
@@ -589,6 +591,7 @@ namespace Kernel.Plugins
                 // Free any other managed objects here.
                 if (disposing)
                 {
+                    (LocalConfiguration as IDisposable)?.Dispose();
                     GC.Collect();
                     GC.WaitForPendingFinalizers();
                     GC.Collect();

@@ -85,7 +85,7 @@ namespace Kernel.Plugins
 
                         manifests.Enqueue(new ManifestEx(manifestFile, manifest));
 
-                        var msg = $"Verificación de manifiesto {manifestFile} {watch.Elapsed:s\\.fff}s";
+                        var msg = $"Verificación de manifiesto {manifestFile} {(int)watch.Elapsed.TotalSeconds}{watch.Elapsed:\\.fff}s";
                         results.Enqueue(msg);
                     }
                     catch (Exception ex)
@@ -250,7 +250,7 @@ namespace Kernel.Plugins
         /// </summary>
         private void ReportProgress(string msg, Stopwatch watch, bool result, ConcurrentQueue<object> results)
         {
-            msg = $"{msg} tomó {watch.Elapsed:s\\.fff}s. Resultado: {(result ? "Ok" : "Falló")}";
+            msg = $"{msg} tomó {(int)watch.Elapsed.TotalSeconds}{watch.Elapsed:\\.fff}s. Resultado: {(result ? "Ok" : "Falló")}";
             _logger.LogInformation(msg);
             results.Enqueue(msg);
         }

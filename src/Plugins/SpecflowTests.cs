@@ -20,13 +20,15 @@ namespace Kernel.Plugins
     public class SpecflowTests
     {
         static IConfiguration _configuration;
+        static readonly object _loginLock = new object();
         public static string KernelWebAPIUrl { get; set; }
         public static string LoginToken { get; set; }
 
         public SpecflowTests()
         {
             // Only the first construction logs in; if that login fails, LoginToken stays null for
-            // all later tests.
+            // all later tests. A concurrent construction waits for that login.
+            lock (_loginLock)
             if (_configuration == null)
             {
                 _configuration = new ConfigurationBuilder().SetBasePath(Directory.GetCurrentDirectory())

@@ -32,7 +32,7 @@ namespace Kernel.WebAPI
         /// action and writes no body. The task always completes with true, even after an error, so
         /// the caller treats the request as handled.
         /// </summary>
-        public virtual Task<bool> DoEvent([CodeAnalysis.DisallowNull] HttpContext context, WebService pluginService, object[] parameters)
+        public virtual async Task<bool> DoEvent([CodeAnalysis.DisallowNull] HttpContext context, WebService pluginService, object[] parameters)
         {
             if (pluginService.EventType == EventType.Filter)
             {
@@ -40,9 +40,7 @@ namespace Kernel.WebAPI
                 {
                     context.Response.ContentType = "application/json; charset=utf-8";
                     var result = JsonSerializer.Serialize(KernelAPI.DoFilter<object>(pluginService.FullEventName, parameters));
-                    // The write is not awaited, so the response may still be in progress when this
-                    // method returns.
-                    context.Response.WriteAsync(result);
+                    await context.Response.WriteAsync(result);
                 }
                 catch (Exception ex)
                 {
@@ -56,7 +54,7 @@ namespace Kernel.WebAPI
                     _logger.LogInformation("Los parámetros procesados son: " + paramsProcessed);
 
                     context.Response.StatusCode = (int)HttpStatusCode.BadRequest;
-                    context.Response.WriteAsync(msgError);
+                    await context.Response.WriteAsync(msgError);
                 }
             }
             else //action
@@ -64,7 +62,7 @@ namespace Kernel.WebAPI
                 KernelAPI.DoAction(pluginService.FullEventName, parameters);
             }
 
-            return Task.FromResult(true);
+            return true;
         }
     }
 
@@ -105,7 +103,7 @@ namespace Kernel.WebAPI
             _webAPIDispatcher = webAPIDispatcher;
         }
 
-        public Task Invoke(HttpContext context)
+        public async Task Invoke(HttpContext context)
         {
             _logger.LogInformation("Proccesing Request; path={PluginPath}; queryString={QueryString}; User.IsAuthenticated={IsAuthenticated}",
                 context.Request.Path, context.Request.QueryString, context.User?.Identity?.IsAuthenticated ?? false);
@@ -127,8 +125,7 @@ namespace Kernel.WebAPI
                 PluginsManagerWebAPI pluginsManager = _pluginsManager as PluginsManagerWebAPI;
                 if (pluginsManager != null && !_excludedPaths.Contains(module) && !_excludedPaths.Contains(service))
                 {
-                    // The route lookup ignores case, unlike registration, which compares
-                    // case-sensitively.
+                    // The route lookup ignores case, as registration does.
                     WebService pluginService = pluginsManager.PluginWebServices.FirstOrDefault(x => x.Module.ToLower() == module.ToLower() && x.Service.ToLower() == service.ToLower());
                     if (pluginService != null)
                     {
@@ -142,7 +139,7 @@ namespace Kernel.WebAPI
                             string strError = "Usuario no autorizado";
                             _logger.LogError(strError);
                             context.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
-                            context.Response.WriteAsync(strError);
+                            await context.Response.WriteAsync(strError);
                         }
                         else
                         {
@@ -154,7 +151,7 @@ namespace Kernel.WebAPI
                             _logger.LogDebug("QueryString={queryString}", queryString);
 
                             //Invoke Action or Filter.
-                            handled = _webAPIDispatcher.DoEvent(context, pluginService, parameters.ToArray()).Result;
+                            handled = await _webAPIDispatcher.DoEvent(context, pluginService, parameters.ToArray());
                         }
                     }
                     else
@@ -165,7 +162,8 @@ namespace Kernel.WebAPI
             }
 
             // A request is passed on to the next middleware only when no plugin handled it.
-            return handled ? Task.FromResult(handled) : _next(context);
+            if (!handled)
+                await _next(context);
         }
 
         private bool IsAuthorized(IIdentity identity, WebService pluginService)

@@ -46,7 +46,7 @@ namespace Kernel.WebAPI
         public void AddWebService(WebService pluginWebService)
         {
             //Validar no exista un servicio igual para el mismo módulo.
-            var oldWebAppServ = PluginWebServices.FirstOrDefault(x => x.Module == pluginWebService.Module && x.Service == pluginWebService.Service);
+            var oldWebAppServ = PluginWebServices.FirstOrDefault(x => string.Equals(x.Module, pluginWebService.Module, StringComparison.OrdinalIgnoreCase) && string.Equals(x.Service, pluginWebService.Service, StringComparison.OrdinalIgnoreCase));
             if (oldWebAppServ != null)
             {
                 string msgError = "Ya existe un servicio web con el nombre " + pluginWebService.Module + "/" + pluginWebService.Service;

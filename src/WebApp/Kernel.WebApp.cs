@@ -26,6 +26,7 @@ namespace Kernel.WebApp
 
         private readonly HttpClientServices _kernelWebAppServices;
         private readonly TokensManager _tokensManager;
+        private readonly object _menuInfosLock = new object();
 
         public PluginsManagerWebApp(IConfiguration configuration, IKernelWebApp kernelWebApp, ILogger<PluginsManagerWebApp> logger,
             IServiceCollection services, HttpClientServices kernelWebAppServices, TokensManager tokensManager) : 
@@ -53,9 +54,9 @@ namespace Kernel.WebApp
 
         public void AddMenu(MenuInfo menuInfo)
         {
-            // The lock object is the current set, but the set is replaced below. A caller that
-            // locks after the swap locks a different object than one already inside.
-            lock (MenuInfos)
+            // The set is replaced below, so the lock is a fixed object, the same one RemoveMenu and
+            // ClearPlugins take.
+            lock (_menuInfosLock)
             {
                 //Valido no encuentre un resultado en la colección de elementos.
                 var oldWebAppServ = MenuInfos.FirstOrDefault(x => x.Module == menuInfo.Module && x.Service == menuInfo.Service);
@@ -87,8 +88,9 @@ namespace Kernel.WebApp
 
             // The entry is matched on every field including the composed event name
             // "pluginModuleName.eventName". If any field differs, nothing is removed.
-            MenuInfos.RemoveWhere(x => x.FullEventName == (pluginModuleName + "." + eventName) && x.Module == module &&
-                                       x.Service == service && x.PluginName == pluginName && x.EventType == eventType);
+            lock (_menuInfosLock)
+                MenuInfos.RemoveWhere(x => x.FullEventName == (pluginModuleName + "." + eventName) && x.Module == module &&
+                                           x.Service == service && x.PluginName == pluginName && x.EventType == eventType);
         }
 
         protected override void ClearPlugins(string pluginName, bool clearLists)
@@ -96,6 +98,7 @@ namespace Kernel.WebApp
             // The base cleanup runs first, then the menus. An empty or null plugin name clears
             // every menu entry.
             base.ClearPlugins(pluginName, clearLists); 
+            lock (_menuInfosLock)
             if (string.IsNullOrEmpty(pluginName))
             {
                 MenuInfos.Clear();

@@ -70,6 +70,8 @@ namespace Kernel.Tests
                 folder = host.Folder;
                 moduleManifest = host.CopyExamplePlugin();
                 InstallBoth(host, moduleManifest);
+                // Reinstalar el módulo no le quita la extensión que sigue instalada
+                host.PluginServices().Install(moduleManifest);
                 host.PluginServices().Deactivate(KernelHost.ExampleModule);
             }
             Assert.Equal(new[] { KernelHost.ExampleExtension }, JsonSerializer.Deserialize<Manifest>(File.ReadAllText(moduleManifest)).Dependencies);

@@ -83,6 +83,8 @@ namespace Kernel.Tests
             var manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(manifestFile));
             Assert.Equal(2, manifest.EventAttributes.Count);
             Assert.Equal(new[] { "saludo", "registro" }, manifest.WebServices.Select(x => x.Service));
+            // La ruta no distingue mayúsculas, así que el registro tampoco
+            Assert.Throws<Exception>(() => host.Get<Kernel.API.Services>().AddWebService(new WebService("Otro", "Example", "Saludo", new Filter<int>("Otro", "Saludo", null))));
 
             Assert.True(services.Deactivate(KernelHost.ExampleModule));
             Assert.Empty(manager.PluginWebServices);
@@ -96,6 +98,24 @@ namespace Kernel.Tests
             Assert.DoesNotContain(host.Get<IServiceCollection>(), x => x.ImplementationType?.FullName == KernelHost.ExampleModule);
             Assert.Equal("[]", File.ReadAllText(Path.Combine(host.Folder, "plugins.json")));
             Assert.False(services.Activate(KernelHost.ExampleModule));
+        }
+
+        private class SinKernel : PluginModuleBase<SinKernel>
+        {
+            public SinKernel() : base(null, null) { }
+            protected override void SetupEvents() { }
+            protected override bool InstallPlugin() => true;
+            protected override void UninstallPlugin() { }
+        }
+
+        [Fact]
+        public void APluginIsCreatedInstalledAndUninstalledWithoutTheKernelAPI()
+        {
+            var plugin = new SinKernel();
+            plugin.Install();
+            Assert.True(plugin.IsActivated);
+            plugin.Uninstall();
+            Assert.False(plugin.IsInstalled);
         }
 
         [Fact]

@@ -36,7 +36,7 @@ namespace Kernel.Plugins.Events
             }
 
             /* convert string to EventType */
-            if (Enum.TryParse(value, out EventType eventType))
+            if (Enum.TryParse(value, out EventType eventType) && Enum.IsDefined(eventType))
             {
                 return eventType;
             }
@@ -51,8 +51,8 @@ namespace Kernel.Plugins.Events
                 }
             }
 
-            // Reached only when parsing failed; eventType then holds the enum's default value.
-            return eventType;
+            // Reached only when parsing failed or named no defined value: the enum's default value.
+            return default;
         }
 
         public override void Write(Utf8JsonWriter writer, EventType pluginRequestType, JsonSerializerOptions options)
