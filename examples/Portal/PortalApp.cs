@@ -48,9 +48,9 @@ namespace Portal
 
         public string RenderPageOrViewContent(string content, object model) => throw new NotSupportedException();
 
-        public void OnRetry(DelegateResult<HttpResponseMessage> arg1, TimeSpan arg2) => _pluginsManager.OnRetry(arg1, arg2);
+        public void OnRetry(DelegateResult<HttpResponseMessage> outcome, TimeSpan retryDelay) => _pluginsManager.OnRetry(outcome, retryDelay);
 
-        public void OnBreak(DelegateResult<HttpResponseMessage> arg1, TimeSpan arg2) => _pluginsManager.OnBreak(arg1, arg2);
+        public void OnBreak(DelegateResult<HttpResponseMessage> outcome, TimeSpan breakDelay) => _pluginsManager.OnBreak(outcome, breakDelay);
 
         public void OnReset() => _pluginsManager.OnReset();
     }

@@ -9,8 +9,8 @@ namespace Kernel.Helpers
     /// </summary>
     public interface IHttpClientErrorPolicy
     {
-        void OnRetry(DelegateResult<HttpResponseMessage> arg1, TimeSpan arg2);
-        void OnBreak(DelegateResult<HttpResponseMessage> arg1, TimeSpan arg2);
+        void OnRetry(DelegateResult<HttpResponseMessage> outcome, TimeSpan retryDelay);
+        void OnBreak(DelegateResult<HttpResponseMessage> outcome, TimeSpan breakDelay);
         void OnReset();
     }
 }

@@ -132,14 +132,14 @@ namespace Kernel.WebApp
         /// Circuit-breaker hook. The exception message is null when the breaker tripped on a result
         /// rather than an exception.
         /// </summary>
-        public virtual void OnBreak(DelegateResult<HttpResponseMessage> arg1, TimeSpan arg2)
+        public virtual void OnBreak(DelegateResult<HttpResponseMessage> outcome, TimeSpan breakDelay)
         {
-            Logger.LogError("In OnBreak; {error}; time={arg2}", arg1.Exception?.Message, arg2);
+            Logger.LogError("In OnBreak; {error}; time={breakDelay}", outcome.Exception?.Message, breakDelay);
         }
 
-        public virtual void OnRetry(DelegateResult<HttpResponseMessage> arg1, TimeSpan arg2)
+        public virtual void OnRetry(DelegateResult<HttpResponseMessage> outcome, TimeSpan retryDelay)
         {
-            Logger.LogWarning("In OnRetry; {error}; time={arg2}", arg1.Exception?.Message, arg2);
+            Logger.LogWarning("In OnRetry; {error}; time={retryDelay}", outcome.Exception?.Message, retryDelay);
         }
     }
 }
