@@ -54,7 +54,7 @@ namespace Kernel.Core
         public static IEnumerable<ServiceDescriptor> GetScopedServiceDescriptors<T>(params Type[] types)
         {
             List<ServiceDescriptor> serviceDescriptors = new List<ServiceDescriptor>();
-            foreach (Type type in types.ToList())
+            foreach (Type type in types)
             {
                 // Every given service type maps to the single implementation T with a scoped
                 // lifetime.
@@ -71,7 +71,7 @@ namespace Kernel.Core
             // The error policy resolves to the web app plugin manager, while the named HTTP client
             // is given the startup object as its policy.
             services.AddTransient<IHttpClientErrorPolicy>(x => x.GetRequiredService<PluginsManagerWebApp>());
-            services.AddHttpClient<HttpClientServices>(defaultWebApiUrl, (IHttpClientErrorPolicy)startup);
+            services.AddHttpClient<HttpClientServices>(defaultWebApiUrl, startup);
             services.AddSingleton<TokensManager>();
 
             return services.AddCommonKernelServices<TStartup, IKernelWebApp, PluginsManagerWebApp>(startup);
