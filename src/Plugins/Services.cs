@@ -176,10 +176,9 @@ namespace Kernel.Plugins
                                                     pluginNames,
                                                     plugin => plugin.PluginName,
                                                     pluginName => pluginName,
-                                                    (plugin, pluginName) => new { plugin = plugin, pluginName = pluginName }
+                                                    (plugin, pluginName) => plugin
                                                 )
-                                                .OrderBy(c => c.plugin.PluginName)
-                                                .Select(c => c.plugin);
+                                                .OrderBy(plugin => plugin.PluginName);
 
             // configurations is a lazy query and is enumerated again for each count and filter
             // below.

@@ -190,15 +190,14 @@ namespace Kernel.WebAPI
 
             var headers = context.Request.Headers.Select(header => new { header, key = header.Key.ToLower() })
                 .Where(c => !_excludedParameters.Where(x => x.Contains(c.key)).Any())
-                .Select(c => new { c.header, headerAux = new KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>(c.key, c.header.Value) })
-                .Select(c => c.headerAux)
+                .Select(c => new KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>(c.key, c.header.Value))
                 .Distinct()
                 .ToList();
 
             foreach (var header in headers)
             {
                 //Verifico que este parametro no se encuentre ya agregado desde request query.
-                if (parameters.Find((object x) => ((KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>)x).Key == header.Key) == null)
+                if (parameters.Find(x => ((KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>)x).Key == header.Key) == null)
                 {
                     parameters.Add(header);
 
@@ -218,16 +217,9 @@ namespace Kernel.WebAPI
             string queryString = string.Empty;
             if (parameters.Any())
             {
-                var listQueryParams = parameters.Where(paramAux =>
-                {
-                    if (paramAux is KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues> param)
-                    {
-                        return true;
-                    }
-                    return false;
-                })
-                    .Select(paramAux => new { paramAux, param = (KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>)paramAux })
-                    .Select(c => string.Format("{0}={1}", c.param.Key, c.param.Value));
+                var listQueryParams = parameters.Where(paramAux => paramAux is KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>)
+                    .Select(paramAux => (KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>)paramAux)
+                    .Select(param => string.Format("{0}={1}", param.Key, param.Value));
                 queryString = queryString + "?" + string.Join("&", listQueryParams);
             }
 
