@@ -41,9 +41,9 @@ namespace Kernel.Plugins
                 };
                 KernelWebAPIUrl = _configuration.GetValue<string>("Kernel Url", "");
 
-                // Timeout -1 disables the client timeout, so an unreachable server can block the
+                // Timeout.Infinite disables the client timeout, so an unreachable server can block the
                 // test indefinitely.
-                var client = new RestClient(KernelWebAPIUrl ?? "") { Timeout = -1 };
+                var client = new RestClient(KernelWebAPIUrl ?? "") { Timeout = Timeout.Infinite };
                 var request = new RestRequest("api/Authenticate/login", Method.POST);
                 request.AddHeader("Content-Type", "application/json");
                 request.AddParameter("application/json", System.Text.Json.JsonSerializer.Serialize(loginModel), ParameterType.RequestBody);
@@ -88,7 +88,7 @@ namespace Kernel.Plugins
             statusCode = HttpStatusCode.BadRequest;
             if (string.IsNullOrEmpty(loginToken) == false)
             {
-                var client = new RestClient(url ?? "") { Timeout = -1 };
+                var client = new RestClient(url ?? "") { Timeout = Timeout.Infinite };
                 request.AddHeader("Authorization", "Bearer " + loginToken);
                 var response = client.Execute(request);
                 statusCode = response.StatusCode;
